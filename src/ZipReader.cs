@@ -24,12 +24,15 @@ namespace Mivolix.IO
 				foreach(LocalFileInfo lfi in fileList){
 					string fileName = lfi.FileName;
 					fileName = fileName.Replace('/', Path.DirectorySeparatorChar);
-					string fullPath = Path.GetFullPath(Path.Combine(targetFolder, fileName));
+					string fullPath = Path.GetFullPath(Path.Combine(basePath, fileName));
 					if(!fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase)){
 						throw new InvalidDataException();
 					}
 					
 					Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
+					if(lfi.FileName.EndsWith("/")){
+						continue;
+					}
 					using(BinaryWriter bw = new BinaryWriter(File.Create(fullPath))){
 						br.BaseStream.Position = lfi.FilePosition;
 						byte[] bytes = br.ReadBytes((int)lfi.FileSize);
