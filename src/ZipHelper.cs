@@ -32,6 +32,8 @@ namespace Mivolix.IO
 
 		public void Save(string targetZipFile)
 		{
+			offsetMap.Clear();
+			crcCache.Clear();
 			if(File.Exists(targetZipFile)){
 				File.Delete(targetZipFile);
 			}
@@ -59,7 +61,7 @@ namespace Mivolix.IO
 		
 		public void ZipDirectory(string directory)
 		{
-			baseDir = directory + System.IO.Path.DirectorySeparatorChar;
+			baseDir = System.IO.Path.EndsInDirectorySeparator(directory) ? directory : directory + System.IO.Path.DirectorySeparatorChar;
 			AddDirectory(directory);
 		}
 		

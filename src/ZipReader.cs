@@ -20,6 +20,7 @@ namespace Mivolix.IO
 				basePath += Path.DirectorySeparatorChar;
 			}
 			using(BinaryReader br = new BinaryReader(File.OpenRead(targetZipFile))){
+				fileList.Clear();
 				ReadRecords(br);
 				foreach(LocalFileInfo lfi in fileList){
 					string fileName = lfi.FileName;
@@ -61,8 +62,8 @@ namespace Mivolix.IO
 						break;
 					case 0x08074b50:
 						//Data Descriptor
-						uint dataDescriptorHeader = br.ReadUInt32();
-						br.ReadBytes((int)dataDescriptorHeader);
+						uint dataDescriptorCrc = br.ReadUInt32();
+						br.ReadBytes(8); // compressed and uncompressed sizes
 						break;
 					case 0x06054b50:
 						//End Of Central Directory

@@ -67,14 +67,40 @@ namespace Mivolix.IO.Tests
 					Assert.InRange(entry.LastWriteTime.DateTime, before, after);
 				}
 			}
+
+			ZipHelper zip = new ZipHelper();
+			zip.ZipDirectory(Path.Combine(root, "tree") + Path.DirectorySeparatorChar);
+			zip.Save(zipFile);
+			using(ZipArchive archive = ZipFile.OpenRead(zipFile)){
+				Assert.All(archive.Entries, entry => Assert.Contains(entry.FullName, files.Keys));
+			}
 		}
 
 		[Fact]
 		public void UnzipRestoresZippedTree()
 		{
 			Dictionary<string, byte[]> files = MakeTree();
-			new ZipReader().Unzip(ZipTree(), Path.Combine(root, "dest"));
+			string zipFile = ZipTree();
+			new ZipReader().Unzip(zipFile, Path.Combine(root, "dest"));
 			AssertTree(files, Path.Combine(root, "dest"));
+
+			// an empty entry streamed with a data descriptor, before the others
+			string streamed = Path.Combine(root, "streamed.zip");
+			using(BinaryWriter bw = new BinaryWriter(File.Create(streamed))){
+				bw.Write(0x04034b50);
+				bw.Write((ushort)10);
+				bw.Write((ushort)0x0808);
+				bw.Write(new byte[18]);
+				bw.Write((ushort)1);
+				bw.Write((ushort)0);
+				bw.Write((byte)'e');
+				bw.Write(0x08074b50);
+				bw.Write(new byte[12]);
+				bw.Write(File.ReadAllBytes(zipFile));
+			}
+			new ZipReader().Unzip(streamed, Path.Combine(root, "streamed"));
+			files.Add("e", new byte[0]);
+			AssertTree(files, Path.Combine(root, "streamed"));
 		}
 
 		[Fact]
