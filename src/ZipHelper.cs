@@ -116,7 +116,7 @@ namespace Mivolix.IO
 				bw.Write((uint)fi.Length);//uncompressedSize 4
 				byte[] fileNameBytes = System.Text.Encoding.UTF8.GetBytes(GetEntryName(file));
 				bw.Write((ushort)fileNameBytes.Length);//fileNameLength 2
-				bw.Write((ushort)(0));//Len of extra fileld
+				bw.Write((ushort)(0));//Len of extra field
 				bw.Write((ushort)(0));//Len of file comment
 				bw.Write((ushort)0);//Disk No
 				bw.Write((ushort)0);//Internal file attr

@@ -91,17 +91,17 @@ namespace Mivolix.IO
 		private static void ReadCentralDirectoryRecord(BinaryReader br)
 		{
 			ushort versionMadeBy = br.ReadUInt16();
-			ushort versionNeededToExtaact = br.ReadUInt16();
+			ushort versionNeededToExtract = br.ReadUInt16();
 			ushort generalPurposeBitFlag = br.ReadUInt16();
 			ushort compressionMethod = br.ReadUInt16();
 			ushort lastModFileTime = br.ReadUInt16();
-			ushort lastModeFileDate = br.ReadUInt16();
+			ushort lastModFileDate = br.ReadUInt16();
 			uint crc32 = br.ReadUInt32();
 			uint sizeOfCompressedData = br.ReadUInt32();
 			uint sizeOfUncompressedData = br.ReadUInt32();
 			ushort fileNameSize = br.ReadUInt16();
 			ushort exFieldSize = br.ReadUInt16();
-			ushort fielCommentSize = br.ReadUInt16();
+			ushort fileCommentSize = br.ReadUInt16();
 			ushort diskNoStart = br.ReadUInt16();
 			ushort internalFileAttributes = br.ReadUInt16();
 			uint externalFileAttributes = br.ReadUInt32();
@@ -116,13 +116,13 @@ namespace Mivolix.IO
 			}
 			
 			br.ReadBytes(exFieldSize);
-			br.ReadBytes(fielCommentSize);
+			br.ReadBytes(fileCommentSize);
 		}
 		
 		private static LocalFileInfo ReadLocalFileHeader(BinaryReader br)
 		{
 			LocalFileInfo lfi = new LocalFileInfo();
-			ushort versionNeededToExtaact = br.ReadUInt16();
+			ushort versionNeededToExtract = br.ReadUInt16();
 			ushort generalPurposeBitFlag = br.ReadUInt16();
 			bool isUTF8 = ((generalPurposeBitFlag >> 11) & 1) != 0;
 			ushort compressionMethod = br.ReadUInt16();
@@ -130,7 +130,7 @@ namespace Mivolix.IO
 				throw new NotSupportedException();
 			}
 			ushort lastModFileTime = br.ReadUInt16();
-			ushort lastModeFileDate = br.ReadUInt16();
+			ushort lastModFileDate = br.ReadUInt16();
 			
 			lfi.Crc = br.ReadUInt32();
 			uint sizeOfCompressedData = br.ReadUInt32();
