@@ -75,8 +75,8 @@ namespace Mivolix.IO
 						break;
 					case 0x06064b50:
 						//Zip 64 End Of Central Directory
-						ulong sigZip64 = br.ReadUInt64();
-						br.ReadBytes((int)sigZip64);
+						ulong zip64EndOfCentralDirectorySize = br.ReadUInt64();
+						br.ReadBytes((int)zip64EndOfCentralDirectorySize);
 						break;
 					case 0x07064b50:
 						//Zip 64 End Of Central Directory Locator
