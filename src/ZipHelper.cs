@@ -81,8 +81,7 @@ namespace Mivolix.IO
 		private uint GetCheckSum(string fileName)
 		{
 			if(!crcCache.ContainsKey(fileName)){
-				uint crc = crcCalc.ComputeChecksum(File.ReadAllBytes(fileName));
-				crcCache[fileName] = crc;
+				crcCache[fileName] = crcCalc.ComputeChecksum(File.ReadAllBytes(fileName));
 			}
 			return crcCache[fileName];
 		}
@@ -116,8 +115,8 @@ namespace Mivolix.IO
 				bw.Write((uint)fi.Length);//uncompressedSize 4
 				byte[] fileNameBytes = System.Text.Encoding.UTF8.GetBytes(GetEntryName(file));
 				bw.Write((ushort)fileNameBytes.Length);//fileNameLength 2
-				bw.Write((ushort)(0));//Len of extra field
-				bw.Write((ushort)(0));//Len of file comment
+				bw.Write((ushort)0);//Len of extra field
+				bw.Write((ushort)0);//Len of file comment
 				bw.Write((ushort)0);//Disk No
 				bw.Write((ushort)0);//Internal file attr
 				bw.Write((uint)0); // External file attr

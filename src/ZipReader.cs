@@ -71,7 +71,7 @@ namespace Mivolix.IO
 					case 0x05054b50:
 						//Digital Signature
 						ushort signatureSize = br.ReadUInt16();
-						br.ReadBytes((int)signatureSize);
+						br.ReadBytes(signatureSize);
 						break;
 					case 0x06064b50:
 						//Zip 64 End Of Central Directory
@@ -142,15 +142,15 @@ namespace Mivolix.IO
 			
 			lfi.FileSize = sizeOfCompressedData;
 			
-			uint fileNameSize = br.ReadUInt16();
-			uint exFieldSize = br.ReadUInt16();
+			ushort fileNameSize = br.ReadUInt16();
+			ushort exFieldSize = br.ReadUInt16();
 			
 			if(isUTF8){
-				lfi.FileName =  System.Text.Encoding.UTF8.GetString(br.ReadBytes((int)fileNameSize));
+				lfi.FileName =  System.Text.Encoding.UTF8.GetString(br.ReadBytes(fileNameSize));
 			}else{
-				lfi.FileName = System.Text.Encoding.Default.GetString(br.ReadBytes((int)fileNameSize));
+				lfi.FileName = System.Text.Encoding.Default.GetString(br.ReadBytes(fileNameSize));
 			}
-			br.ReadBytes((int)exFieldSize);
+			br.ReadBytes(exFieldSize);
 			
 			lfi.FilePosition = br.BaseStream.Position;
 			
